@@ -65,57 +65,71 @@ namespace ApplicationUpdater
         }
 
         /// <summary>
-        /// Parse XML file deserializing data to Hashtable for Update purpose
+        /// Parses a saved file into version -&gt; action list. Duplicate versions, a missing
+        /// version attribute or a missing required object/target throw. Unknown element names are
+        /// skipped.
         /// </summary>
-        /// <param name="filename"></param>
-        /// <returns></returns>
-        public static Hashtable XML2Object(string filename)
-        {
-            Hashtable Updates = new Hashtable();
-            XDocument xmldoc = XDocument.Load(filename);
-            foreach (XElement version in xmldoc.Root.Elements())
-            {
+        public static Hashtable XML2Object(string fileName) {
+            Hashtable table = new Hashtable();
+            XDocument doc = XDocument.Load(fileName);
+            foreach (XElement last in doc.Root.Elements()) {
+                int version = int.Parse(last.Attribute("version").Value);
                 List<UpdateAction> actions = new List<UpdateAction>();
-                int ver = int.Parse(version.Attribute("version").Value);
-                foreach (XElement row in version.Elements())
-                {
-                    string rowName = row.Name.LocalName;
-                    UpdateActions type = UpdateActions.BackupFile;
-                    string exists = type.ToString();
-                    bool contains = false;
-                    while (exists != "Last" && !contains)
-                    {
-                        if (rowName == exists)
-                            contains = true;
-                        else
-                        {
-                            type++;
-                            exists = type.ToString();
-                        }
-                    }
-                    if (contains)
-                    {
-                        UpdateAction action = new UpdateAction();
-                        action.Type = type;
-                        string val1 = row.Attribute("object").Value;
-                        string val2 = "";
-                        try
-                        {
-                            val2 = row.Attribute("target").Value;
-                        }
-                        catch
-                        {
-                            val2 = "";
-                        }
-
-                        action.Object = val1;
-                        action.Target = val2;
-                        actions.Add(action);
+                table.Add(version, actions);
+                foreach (XElement action in last.Elements()) {
+                    switch (action.Name.LocalName) {
+                        case "CopyFile":
+                            actions.Add(new UpdateAction {
+                              Type = UpdateActions.CopyFile,
+                              Object = action.Attribute("object").Value,
+                              Target = action.Attribute("target").Value });
+                            break;
+                        case "DeleteFile":
+                            actions.Add(new UpdateAction {
+                              Type = UpdateActions.DeleteFile,
+                              Object = action.Attribute("object").Value });
+                            break;
+                        case "DownloadFile":
+                            actions.Add(new UpdateAction {
+                              Type = UpdateActions.DownloadFile,
+                              Object = action.Attribute("object").Value,
+                              Target = action.Attribute("target").Value });
+                            break;
+                        case "BackupFile":
+                            actions.Add(new UpdateAction {
+                              Type = UpdateActions.BackupFile,
+                              Object = action.Attribute("object").Value });
+                            break;
+                        case "BackupFolder":
+                            actions.Add(new UpdateAction {
+                              Type = UpdateActions.BackupFolder,
+                              Object = action.Attribute("object").Value });
+                            break;
+                        case "DownloadFolder":
+                            actions.Add(new UpdateAction {
+                              Type = UpdateActions.DownloadFolder,
+                              Object = action.Attribute("object").Value });
+                            break;
+                        case "WaitForApplicationEnd":
+                            actions.Add(new UpdateAction {
+                              Type = UpdateActions.WaitForApplicationEnd,
+                              Object = action.Attribute("object").Value });
+                            break;
+                        case "Execute":
+                            actions.Add(new UpdateAction {
+                              Type = UpdateActions.Execute,
+                              Object = action.Attribute("object").Value });
+                            break;
+                        case "Close":
+                            // Object stays "", as written by Save.
+                            actions.Add(new UpdateAction { Type = UpdateActions.Close });
+                            break;
+                        default:
+                            break;
                     }
                 }
-                Updates.Add(ver, actions);
             }
-            return Updates;
+            return table;
         }
 
     }

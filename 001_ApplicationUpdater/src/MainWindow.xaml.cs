@@ -315,7 +315,10 @@ namespace ApplicationUpdater {
                     object remove = VersionBox.SelectedItem;
                     VersionBox.SelectedIndex = tempI1;
                     VersionBox.Items.Remove(remove);
-                } else AddNewVersion(1);
+                } else {
+                    VersionBox.Items.Remove(removedVersion);
+                    AddNewVersion(1);
+                }
             }
 
         }
