@@ -200,14 +200,13 @@ namespace Timeline
         private void InternalCalcTimeline(Session[] arrSessions)
         {
             listEntries = new List<ChartEntry>(arrSessions.Length);
-            ChartEntry oEntry;
             foreach (Session s in arrSessions)
             {
                 // Only exchanges with a response are charted. CONNECT tunnels are left out because
                 // they have no ordinary request and response timing to draw.
                 if (s.bHasResponse && !s.HTTPMethodIs("CONNECT"))
                 {
-                    oEntry = new ChartEntry();
+                    ChartEntry oEntry = new ChartEntry();
                     oEntry.iSessionID = s.id;
                     oEntry.oSession = s;
 
@@ -1093,19 +1092,21 @@ namespace Timeline
         {
             Brush brush;
             bool bBuffered = oEntry.bWasBuffered;
-            // sMIMEType is dereferenced without a null check here. The brush's hue follows the
-            // content type, and a hatch marks buffered responses while solid marks streamed ones.
-            if (oEntry.sMIMEType.StartsWith("image/", StringComparison.OrdinalIgnoreCase))
+            // A response without a Content-Type has no MIME type and gets the default hue. The
+            // brush's hue follows the content type, and a hatch marks buffered responses while
+            // solid marks streamed ones.
+            string sMIMEType = oEntry.sMIMEType ?? String.Empty;
+            if (sMIMEType.StartsWith("image/", StringComparison.OrdinalIgnoreCase))
             {
                 brush = bBuffered ? new HatchBrush(HatchStyle.NarrowHorizontal, Color.LightGreen, Color.White) : Brushes.LightGreen;
             }
-            else if (oEntry.sMIMEType.StartsWith("application/x-javascript", StringComparison.OrdinalIgnoreCase)
-                || oEntry.sMIMEType.StartsWith("application/javascript", StringComparison.OrdinalIgnoreCase)
-                || oEntry.sMIMEType.StartsWith("text/javascript", StringComparison.OrdinalIgnoreCase))
+            else if (sMIMEType.StartsWith("application/x-javascript", StringComparison.OrdinalIgnoreCase)
+                || sMIMEType.StartsWith("application/javascript", StringComparison.OrdinalIgnoreCase)
+                || sMIMEType.StartsWith("text/javascript", StringComparison.OrdinalIgnoreCase))
             {
                 brush = bBuffered ? new HatchBrush(HatchStyle.NarrowHorizontal, Color.DarkGreen, Color.White) : Brushes.DarkGreen;
             }
-            else if (oEntry.sMIMEType.StartsWith("text/css", StringComparison.OrdinalIgnoreCase))
+            else if (sMIMEType.StartsWith("text/css", StringComparison.OrdinalIgnoreCase))
             {
                 brush = bBuffered ? new HatchBrush(HatchStyle.NarrowHorizontal, Color.Purple, Color.White) : Brushes.Purple;
             }
