@@ -22,6 +22,7 @@ namespace Fiddler
         private readonly TextBox txtInspector = NewInspectorBox();
         private readonly TextBox txtCommand = new TextBox();
         private Session[] arrSessions = new Session[0];
+        private bool bReportPending;
 
         public HostWindow()
         {
@@ -39,12 +40,12 @@ namespace Fiddler
             lvSessions.Columns.Add("#", 40);
             lvSessions.Columns.Add("Result", 55);
             lvSessions.Columns.Add("URL", 300);
-            lvSessions.SelectedIndexChanged += delegate { FiddlerApplication.RaiseCalculateReport(GetSelectedSessions()); };
+            lvSessions.SelectedIndexChanged += delegate { QueueReport(); };
 
             pageInspectors.Controls.Add(txtInspector);
             tabsViews.TabPages.Add(pageInspectors);
             tabsViews.Dock = DockStyle.Fill;
-            tabsViews.SelectedIndexChanged += delegate { FiddlerApplication.RaiseCalculateReport(GetSelectedSessions()); };
+            tabsViews.SelectedIndexChanged += delegate { QueueReport(); };
 
             txtCommand.Dock = DockStyle.Bottom;
             txtCommand.KeyDown += delegate (object sender, KeyEventArgs e)
@@ -66,6 +67,21 @@ namespace Fiddler
             Controls.Add(txtCommand);
             Controls.Add(sbStatus);
             FiddlerApplication.UI = this;
+        }
+
+        /// <summary>
+        /// Raises CalculateReport once the current change of selection or tab is done, so that a
+        /// burst of changes, or one made by an extension's own handler, reports once afterwards.
+        /// </summary>
+        private void QueueReport()
+        {
+            if (bReportPending) return;
+            bReportPending = true;
+            BeginInvoke((MethodInvoker)delegate
+            {
+                bReportPending = false;
+                FiddlerApplication.RaiseCalculateReport(GetSelectedSessions());
+            });
         }
 
         internal static TextBox NewInspectorBox()
