@@ -267,8 +267,8 @@ namespace ApplicationUpdater {
 
         /// <summary>
         /// Removes the shown version and switches to a neighbouring list from the enumeration.
-        /// temp1 ends as the first entry that is not the removed one, with tempI1 its enumeration
-        /// index, which is assumed to match the combo box index.
+        /// temp1 ends as the first entry that is not the removed one, with tempI1 its version key,
+        /// which selects that version's entry in the combo box.
         /// </summary>
         private void RemoveVersionButton_Click(object sender, RoutedEventArgs e) {
             int removedVersion = -1;
@@ -277,16 +277,15 @@ namespace ApplicationUpdater {
             int tempI1 = -1, tempI2 = -1;
             bool found = false;
 
-            int i = 0;
             IDictionaryEnumerator enums = AllActions.GetEnumerator();
             while (enums.MoveNext()) {
                 DictionaryEntry structure = (DictionaryEntry)enums.Current;
                 if (temp1 == null) {
                     temp1 = (List<UpdateAction>)structure.Value;
-                    tempI1 = i;
+                    tempI1 = (int)structure.Key;
                 } else if (temp2 == null) {
                     temp2 = (List<UpdateAction>)structure.Value;
-                    tempI2 = i;
+                    tempI2 = (int)structure.Key;
                 }
                 if (found) break;
                 if ((List<UpdateAction>)structure.Value == Actions) {
@@ -298,7 +297,6 @@ namespace ApplicationUpdater {
                     if (temp1 != null) break;
                     found = true;
                 }
-                i++;
             }
 
             if (removedVersion != -1) {
@@ -313,7 +311,7 @@ namespace ApplicationUpdater {
                     // The selection is changed before the old item is removed, so SelectionChanged
                     // sees a valid item.
                     object remove = VersionBox.SelectedItem;
-                    VersionBox.SelectedIndex = tempI1;
+                    VersionBox.SelectedItem = tempI1;
                     VersionBox.Items.Remove(remove);
                 } else {
                     VersionBox.Items.Remove(removedVersion);
