@@ -341,7 +341,9 @@ namespace Timeline
                     // passed in can then grow beyond the view.
                     bmpResult = DrawSingleSession(!oView.miAutoScale.Checked, ref iWidthHint, out iHeight);
                     oView.pbChart.Size = new Size(iWidthHint, iHeight);
+                    Image oOldChart = oView.pbChart.Image;
                     oView.pbChart.Image = bmpResult;
+                    if (null != oOldChart) oOldChart.Dispose();
                     return;
                 }
 
@@ -364,7 +366,10 @@ namespace Timeline
                 }
 
                 oView.pbChart.Size = new Size(iWidthHint, iHeight);
+                // Every draw makes a new bitmap, so the one it replaces is disposed.
+                Image oReplacedChart = oView.pbChart.Image;
                 oView.pbChart.Image =  bmpResult;
+                if (null != oReplacedChart) oReplacedChart.Dispose();
             }
             catch (Exception eX)
             {
@@ -557,7 +562,9 @@ namespace Timeline
         {
             listEntries = null;
             oHoverEntry = null;
+            Image oOldChart = oView.pbChart.Image;
             oView.pbChart.Image = null;
+            if (null != oOldChart) oOldChart.Dispose();
             oView.sbpURI.Text = oView.sbpMIME.Text = oView.sbpSentSize.Text = oView.sbpRecSize.Text = String.Empty;
         }
 
@@ -617,144 +624,153 @@ namespace Timeline
                 iImageWidth = iImageHeight = 1;
                 return null;
             }
-            g.FillRectangle(Brushes.White, -1, -1, iImageWidth+1, iImageHeight+1);
-
-            // Headings row lines 
-            g.DrawLine(MAGICS.PenGrid, MAGICS.URIWidth + 2, MAGICS.TitleRowHeight + MAGICS.TimerRowHeight, iImageWidth, MAGICS.TitleRowHeight + MAGICS.TimerRowHeight);
-            g.DrawLine(MAGICS.PenGrid, MAGICS.URIWidth + 2, iImageHeight - MAGICS.FooterRowHeight, iImageWidth, iImageHeight - MAGICS.FooterRowHeight);
-            g.DrawLine(MAGICS.PenGrid, MAGICS.URIWidth + 2, MAGICS.TitleRowHeight + MAGICS.TimerRowHeight, MAGICS.URIWidth + 2, iImageHeight - MAGICS.FooterRowHeight );
-
-
-            // Draw scale every Nth second (1000 milliseconds)
-            long iXWhereToPutLabel = 0;
-
-            using(StringFormat sfBotCenter = new StringFormat( 
-                          StringFormatFlags.FitBlackBox | StringFormatFlags.NoWrap ))
+            try
             {
+                g.FillRectangle(Brushes.White, -1, -1, iImageWidth+1, iImageHeight+1);
+
+                // Headings row lines 
+                g.DrawLine(MAGICS.PenGrid, MAGICS.URIWidth + 2, MAGICS.TitleRowHeight + MAGICS.TimerRowHeight, iImageWidth, MAGICS.TitleRowHeight + MAGICS.TimerRowHeight);
+                g.DrawLine(MAGICS.PenGrid, MAGICS.URIWidth + 2, iImageHeight - MAGICS.FooterRowHeight, iImageWidth, iImageHeight - MAGICS.FooterRowHeight);
+                g.DrawLine(MAGICS.PenGrid, MAGICS.URIWidth + 2, MAGICS.TitleRowHeight + MAGICS.TimerRowHeight, MAGICS.URIWidth + 2, iImageHeight - MAGICS.FooterRowHeight );
+
+
+                // Draw scale every Nth second (1000 milliseconds)
+                long iXWhereToPutLabel = 0;
+
+                using(StringFormat sfBotCenter = new StringFormat( 
+                              StringFormatFlags.FitBlackBox | StringFormatFlags.NoWrap ))
+                {
              
-                sfBotCenter.Alignment = StringAlignment.Center;
-                sfBotCenter.LineAlignment = StringAlignment.Far;
+                    sfBotCenter.Alignment = StringAlignment.Center;
+                    sfBotCenter.LineAlignment = StringAlignment.Far;
 		
-                // Ticks run once per second up to the width of the image in milliseconds. Above 30
-                // s of visible time, only every fifth second gets a label, which keeps the labels
-                // from overlapping.
-                for (int i = 1000; i <= (int) (iImageWidth/flScale); i += 1000)
-                {
-                    iXWhereToPutLabel = (long) (i*flScale) + MAGICS.URIWidth + MAGICS.LeftMarginWidth;
-
-                    // Only draw the numbers if the scale is reasonable, otherwise just hashmarks
-                    if (((int) (iImageWidth/flScale) < 30000) || (i%5000 == 0))
+                    // Ticks run once per second up to the width of the image in milliseconds. Above 30
+                    // s of visible time, only every fifth second gets a label, which keeps the labels
+                    // from overlapping.
+                    for (int i = 1000; i <= (int) (iImageWidth/flScale); i += 1000)
                     {
-                        Rectangle rectTimeLabel = new Rectangle((int)iXWhereToPutLabel - 20, MAGICS.TitleRowHeight, 40, MAGICS.TimerRowHeight);
-                        g.DrawString((((double)i) * 0.001 ).ToString() + "s", fontURI, Brushes.Gray, rectTimeLabel, sfBotCenter);
+                        iXWhereToPutLabel = (long) (i*flScale) + MAGICS.URIWidth + MAGICS.LeftMarginWidth;
+
+                        // Only draw the numbers if the scale is reasonable, otherwise just hashmarks
+                        if (((int) (iImageWidth/flScale) < 30000) || (i%5000 == 0))
+                        {
+                            Rectangle rectTimeLabel = new Rectangle((int)iXWhereToPutLabel - 20, MAGICS.TitleRowHeight, 40, MAGICS.TimerRowHeight);
+                            g.DrawString((((double)i) * 0.001 ).ToString() + "s", fontURI, Brushes.Gray, rectTimeLabel, sfBotCenter);
+                        }
+                        g.DrawLine(Pens.LightGray, (int) iXWhereToPutLabel, MAGICS.TitleRowHeight + MAGICS.TimerRowHeight, (int) iXWhereToPutLabel, iImageHeight - MAGICS.FooterRowHeight);
                     }
-                    g.DrawLine(Pens.LightGray, (int) iXWhereToPutLabel, MAGICS.TitleRowHeight + MAGICS.TimerRowHeight, (int) iXWhereToPutLabel, iImageHeight - MAGICS.FooterRowHeight);
                 }
-            }
 
-            StringFormat sfMidRight = new StringFormat(
-                          StringFormatFlags.FitBlackBox | StringFormatFlags.NoWrap);
-            sfMidRight.Alignment = StringAlignment.Far;
-            sfMidRight.LineAlignment = StringAlignment.Center;
+                StringFormat sfMidRight = new StringFormat(
+                              StringFormatFlags.FitBlackBox | StringFormatFlags.NoWrap);
+                sfMidRight.Alignment = StringAlignment.Far;
+                sfMidRight.LineAlignment = StringAlignment.Center;
 
-            Rectangle drawRectURI = new Rectangle(2, 2 + MAGICS.TitleRowHeight + MAGICS.TimerRowHeight, MAGICS.URIWidth, MAGICS.RowHeight);
+                Rectangle drawRectURI = new Rectangle(2, 2 + MAGICS.TitleRowHeight + MAGICS.TimerRowHeight, MAGICS.URIWidth, MAGICS.RowHeight);
 
-            int iPixelYPos = 2 + MAGICS.TitleRowHeight + MAGICS.TimerRowHeight;
+                int iPixelYPos = 2 + MAGICS.TitleRowHeight + MAGICS.TimerRowHeight;
 
-            Pen penLine = new Pen(Color.PowderBlue);
-            penLine.DashStyle = DashStyle.Dash;
+                Pen penLine = new Pen(Color.PowderBlue);
+                penLine.DashStyle = DashStyle.Dash;
 
-            Pen penTTFBMark = new Pen(Color.DarkKhaki);
-            penTTFBMark.DashStyle = DashStyle.Dot;
+                Pen penTTFBMark = new Pen(Color.DarkKhaki);
+                penTTFBMark.DashStyle = DashStyle.Dot;
 
-            bool bIsAltRow = false;
-            foreach(ChartEntry oEntry in listEntries)
-            {
-                oEntry.oDisplayRect = drawRectURI;
-                oEntry.oDisplayRect.Width = iImageWidth;
+                bool bIsAltRow = false;
+                foreach(ChartEntry oEntry in listEntries)
+                {
+                    oEntry.oDisplayRect = drawRectURI;
+                    oEntry.oDisplayRect.Width = iImageWidth;
 
-                string sDisplayURI = GetDisplayURI(oEntry.sURI);
-                g.DrawString(sDisplayURI, fontURI, oEntry.bWasConditional ? Brushes.Green : Brushes.Black, drawRectURI, sfMidRight );
+                    string sDisplayURI = GetDisplayURI(oEntry.sURI);
+                    g.DrawString(sDisplayURI, fontURI, oEntry.bWasConditional ? Brushes.Green : Brushes.Black, drawRectURI, sfMidRight );
 
-                long iStartX = (long) (oEntry.iStartMS * flScale) + MAGICS.URIWidth + MAGICS.LeftMarginWidth;
-                long iTTFBx = (oEntry.iTTFBMS > 0) ? (long) (oEntry.iTTFBMS * flScale) + MAGICS.URIWidth + MAGICS.LeftMarginWidth : 0;
-                long iFinishX = (long) (oEntry.iFinishMS * flScale) + MAGICS.URIWidth + MAGICS.LeftMarginWidth;
+                    long iStartX = (long) (oEntry.iStartMS * flScale) + MAGICS.URIWidth + MAGICS.LeftMarginWidth;
+                    long iTTFBx = (oEntry.iTTFBMS > 0) ? (long) (oEntry.iTTFBMS * flScale) + MAGICS.URIWidth + MAGICS.LeftMarginWidth : 0;
+                    long iFinishX = (long) (oEntry.iFinishMS * flScale) + MAGICS.URIWidth + MAGICS.LeftMarginWidth;
             
-                // Unset or out-of-order timers could put the finish before the start. Clamping
-                // keeps the bar width at least one pixel rather than negative.
-                if (iFinishX < iStartX) iFinishX = iStartX;
+                    // Unset or out-of-order timers could put the finish before the start. Clamping
+                    // keeps the bar width at least one pixel rather than negative.
+                    if (iFinishX < iStartX) iFinishX = iStartX;
 
-                Pen penCurrent = MAGICS.PenTransfer;
-                Brush brushCurrent = ChooseTransferBrush(oEntry);
+                    Pen penCurrent = MAGICS.PenTransfer;
+                    Brush brushCurrent = ChooseTransferBrush(oEntry);
 
-                // The upper dot shows client-socket reuse and the lower one server-socket reuse,
-                // green when reused and red when new. Neither is drawn for traffic the proxy made
-                // itself.
-                if ((oEntry.oSession.BitFlags & SessionFlags.RequestGeneratedByFiddler) != SessionFlags.RequestGeneratedByFiddler)
-                {
-                    Rectangle rectX = new Rectangle((int) iStartX - 6, iPixelYPos+3, 3, 3);
-                    g.DrawEllipse(oEntry.bWasClientSocketReused ? Pens.LightGreen : Pens.Red, rectX);
-               }
+                    // The upper dot shows client-socket reuse and the lower one server-socket reuse,
+                    // green when reused and red when new. Neither is drawn for traffic the proxy made
+                    // itself.
+                    if ((oEntry.oSession.BitFlags & SessionFlags.RequestGeneratedByFiddler) != SessionFlags.RequestGeneratedByFiddler)
+                    {
+                        Rectangle rectX = new Rectangle((int) iStartX - 6, iPixelYPos+3, 3, 3);
+                        g.DrawEllipse(oEntry.bWasClientSocketReused ? Pens.LightGreen : Pens.Red, rectX);
+                   }
  
-                if ((oEntry.oSession.BitFlags & SessionFlags.ResponseGeneratedByFiddler) != SessionFlags.ResponseGeneratedByFiddler)
+                    if ((oEntry.oSession.BitFlags & SessionFlags.ResponseGeneratedByFiddler) != SessionFlags.ResponseGeneratedByFiddler)
+                    {
+                        Rectangle rectX = new Rectangle((int) iStartX - 6, iPixelYPos+10, 3, 3);
+                        g.DrawEllipse(oEntry.bWasServerSocketReused ? Pens.LightGreen : Pens.Red, rectX);
+                    }
+
+                    g.DrawLine(bIsAltRow ? penTTFBMark : penLine, new Point(MAGICS.URIWidth + MAGICS.LeftMarginWidth, iPixelYPos+8), new Point((int) iStartX, iPixelYPos+8));
+
+                    g.FillRectangle(brushCurrent,
+                                    /* x */ iStartX,
+                                    /* y */ iPixelYPos + 4,
+                                    /* width */ 1 + (iFinishX - iStartX),
+                                    /* height */ 9);
+                    // A hatch brush is made for each buffered entry, while the solid ones are
+                    // shared stock brushes that are never disposed.
+                    if (brushCurrent is HatchBrush) brushCurrent.Dispose();
+
+                    if (iTTFBx > 0) g.DrawLine(Pens.Black, (int) iTTFBx, iPixelYPos+1, (int) iTTFBx, iPixelYPos+15);
+
+                    if (oEntry.bWasClosed)
+                    {
+                        g.DrawLine(Pens.Red, new Point((int) iFinishX + 3, iPixelYPos + 6), new Point((int) iFinishX + 7, iPixelYPos + 10));
+                        g.DrawLine(Pens.Red, new Point((int) iFinishX + 3, iPixelYPos + 10), new Point((int) iFinishX + 7, iPixelYPos + 6));
+                    }
+
+                    Rectangle dRect = new Rectangle((Int32)(iFinishX + 9), iPixelYPos, 16, 16);
+                    // The proxy-generated icon takes priority. After that redirects, 304, auth
+                    // failures, then any other 4xx or 5xx get their icon, and other codes get none.
+                    if (oEntry.oSession.isFlagSet(SessionFlags.ResponseGeneratedByFiddler))
+                    {
+                        g.DrawImageUnscaledAndClipped(FiddlerApplication.UI.imglToolbar.Images[20], dRect);
+                    }
+                    else if (oEntry.iResponseCode == 301 || oEntry.iResponseCode == 302 || oEntry.iResponseCode == 303 || oEntry.iResponseCode == 307)
+                    {
+                        g.DrawImageUnscaledAndClipped(FiddlerApplication.UI.imglSessionIcons.Images[10], dRect);
+                    }
+                    else if (oEntry.iResponseCode == 304)
+                    {
+                        g.DrawImageUnscaledAndClipped(FiddlerApplication.UI.imglSessionIcons.Images[11], dRect);
+                    }
+                    else if (oEntry.iResponseCode == 401 || oEntry.iResponseCode == 403)
+                    {
+                        g.DrawImageUnscaledAndClipped(FiddlerApplication.UI.imglSessionIcons.Images[15], dRect);
+                    }
+                    else if (oEntry.iResponseCode > 399)
+                    {
+                        g.DrawImageUnscaledAndClipped(FiddlerApplication.UI.imglSessionIcons.Images[12], dRect);
+                    }
+
+                    iPixelYPos += MAGICS.RowHeight;
+                    drawRectURI.Y += MAGICS.RowHeight;
+                    bIsAltRow = !bIsAltRow;
+                } // foreach listEntries
+
+                g.DrawString("TRANSFER TIMELINE", fontTitle, Brushes.Blue, iImageWidth / 2 - 80, 2.0f);
+
+                if (!bFixedScale && iMaxMS < 1000)
                 {
-                    Rectangle rectX = new Rectangle((int) iStartX - 6, iPixelYPos+10, 3, 3);
-                    g.DrawEllipse(oEntry.bWasServerSocketReused ? Pens.LightGreen : Pens.Red, rectX);
+                    string sMiddleMS = iMaxMS.ToString() + " ms";
+                    g.DrawString(sMiddleMS, fontURI, Brushes.Gray, iImageWidth - MAGICS.RightMarginWidth - g.MeasureString(sMiddleMS, this.fontURI).Width, MAGICS.TitleRowHeight);
                 }
-
-                g.DrawLine(bIsAltRow ? penTTFBMark : penLine, new Point(MAGICS.URIWidth + MAGICS.LeftMarginWidth, iPixelYPos+8), new Point((int) iStartX, iPixelYPos+8));
-
-                g.FillRectangle(brushCurrent,
-                                /* x */ iStartX,
-                                /* y */ iPixelYPos + 4,
-                                /* width */ 1 + (iFinishX - iStartX),
-                                /* height */ 9);
-
-                if (iTTFBx > 0) g.DrawLine(Pens.Black, (int) iTTFBx, iPixelYPos+1, (int) iTTFBx, iPixelYPos+15);
-
-                if (oEntry.bWasClosed)
-                {
-                    g.DrawLine(Pens.Red, new Point((int) iFinishX + 3, iPixelYPos + 6), new Point((int) iFinishX + 7, iPixelYPos + 10));
-                    g.DrawLine(Pens.Red, new Point((int) iFinishX + 3, iPixelYPos + 10), new Point((int) iFinishX + 7, iPixelYPos + 6));
-                }
-
-                Rectangle dRect = new Rectangle((Int32)(iFinishX + 9), iPixelYPos, 16, 16);
-                // The proxy-generated icon takes priority. After that redirects, 304, auth
-                // failures, then any other 4xx or 5xx get their icon, and other codes get none.
-                if (oEntry.oSession.isFlagSet(SessionFlags.ResponseGeneratedByFiddler))
-                {
-                    g.DrawImageUnscaledAndClipped(FiddlerApplication.UI.imglToolbar.Images[20], dRect);
-                }
-                else if (oEntry.iResponseCode == 301 || oEntry.iResponseCode == 302 || oEntry.iResponseCode == 303 || oEntry.iResponseCode == 307)
-                {
-                    g.DrawImageUnscaledAndClipped(FiddlerApplication.UI.imglSessionIcons.Images[10], dRect);
-                }
-                else if (oEntry.iResponseCode == 304)
-                {
-                    g.DrawImageUnscaledAndClipped(FiddlerApplication.UI.imglSessionIcons.Images[11], dRect);
-                }
-                else if (oEntry.iResponseCode == 401 || oEntry.iResponseCode == 403)
-                {
-                    g.DrawImageUnscaledAndClipped(FiddlerApplication.UI.imglSessionIcons.Images[15], dRect);
-                }
-                else if (oEntry.iResponseCode > 399)
-                {
-                    g.DrawImageUnscaledAndClipped(FiddlerApplication.UI.imglSessionIcons.Images[12], dRect);
-                }
-
-                iPixelYPos += MAGICS.RowHeight;
-                drawRectURI.Y += MAGICS.RowHeight;
-                bIsAltRow = !bIsAltRow;
-            } // foreach listEntries
-
-            g.DrawString("TRANSFER TIMELINE", fontTitle, Brushes.Blue, iImageWidth / 2 - 80, 2.0f);
-
-            if (!bFixedScale && iMaxMS < 1000)
-            {
-                string sMiddleMS = iMaxMS.ToString() + " ms";
-                g.DrawString(sMiddleMS, fontURI, Brushes.Gray, iImageWidth - MAGICS.RightMarginWidth - g.MeasureString(sMiddleMS, this.fontURI).Width, MAGICS.TitleRowHeight);
             }
-            g.Dispose();
+            finally
+            {
+                g.Dispose();
+            }
 
             return b;
         }
@@ -824,103 +840,110 @@ namespace Timeline
                 iImageWidth = iImageHeight = 1;
                 return null;
             }
-            g.FillRectangle(Brushes.White, -1, -1, iImageWidth + 1, iImageHeight + 1);
-
-            // Headings row lines 
-            g.DrawLine(MAGICS.PenGrid, MAGICS.URIWidth + 2, MAGICS.TitleRowHeight + MAGICS.TimerRowHeight, iImageWidth, MAGICS.TitleRowHeight + MAGICS.TimerRowHeight);
-            g.DrawLine(MAGICS.PenGrid, MAGICS.URIWidth + 2, iImageHeight - MAGICS.FooterRowHeight, iImageWidth, iImageHeight - MAGICS.FooterRowHeight);
-            g.DrawLine(MAGICS.PenGrid, MAGICS.URIWidth + 2, MAGICS.TitleRowHeight + MAGICS.TimerRowHeight, MAGICS.URIWidth + 2, iImageHeight - MAGICS.FooterRowHeight);
-
-
-            // Draw scale every Nth second (1000 milliseconds)
-            long iXWhereToPutLabel = 0;
-
-            StringFormat sfBotCenter = new StringFormat(
-                          StringFormatFlags.FitBlackBox | StringFormatFlags.NoWrap);
-            sfBotCenter.Alignment = StringAlignment.Center;
-            sfBotCenter.LineAlignment = StringAlignment.Far;
-
-            for (int i = 1000; i <= (int)(iImageWidth / flScale); i += 1000)
+            try
             {
-                iXWhereToPutLabel = (long)(i * flScale) + MAGICS.URIWidth + MAGICS.LeftMarginWidth;
+                g.FillRectangle(Brushes.White, -1, -1, iImageWidth + 1, iImageHeight + 1);
 
-                // Only draw the numbers if the scale is reasonable, otherwise just hashmarks
-                if (((int)(iImageWidth / flScale) < 30000) || (i % 5000 == 0))
+                // Headings row lines 
+                g.DrawLine(MAGICS.PenGrid, MAGICS.URIWidth + 2, MAGICS.TitleRowHeight + MAGICS.TimerRowHeight, iImageWidth, MAGICS.TitleRowHeight + MAGICS.TimerRowHeight);
+                g.DrawLine(MAGICS.PenGrid, MAGICS.URIWidth + 2, iImageHeight - MAGICS.FooterRowHeight, iImageWidth, iImageHeight - MAGICS.FooterRowHeight);
+                g.DrawLine(MAGICS.PenGrid, MAGICS.URIWidth + 2, MAGICS.TitleRowHeight + MAGICS.TimerRowHeight, MAGICS.URIWidth + 2, iImageHeight - MAGICS.FooterRowHeight);
+
+
+                // Draw scale every Nth second (1000 milliseconds)
+                long iXWhereToPutLabel = 0;
+
+                StringFormat sfBotCenter = new StringFormat(
+                              StringFormatFlags.FitBlackBox | StringFormatFlags.NoWrap);
+                sfBotCenter.Alignment = StringAlignment.Center;
+                sfBotCenter.LineAlignment = StringAlignment.Far;
+
+                for (int i = 1000; i <= (int)(iImageWidth / flScale); i += 1000)
                 {
-                    Rectangle rectTimeLabel = new Rectangle((int)iXWhereToPutLabel - 20, MAGICS.TitleRowHeight, 40, MAGICS.TimerRowHeight);
-                    g.DrawString((((double)i) * 0.001).ToString() + "s", fontURI, Brushes.Gray, rectTimeLabel, sfBotCenter);
-                }
-                g.DrawLine(Pens.LightGray, (int)iXWhereToPutLabel, MAGICS.TitleRowHeight + MAGICS.TimerRowHeight, (int)iXWhereToPutLabel, iImageHeight - MAGICS.FooterRowHeight);
-            }
-            sfBotCenter.Dispose();
+                    iXWhereToPutLabel = (long)(i * flScale) + MAGICS.URIWidth + MAGICS.LeftMarginWidth;
 
-            StringFormat sfMidRight = new StringFormat(
-                          StringFormatFlags.FitBlackBox | StringFormatFlags.NoWrap);
-            sfMidRight.Alignment = StringAlignment.Far;
-            sfMidRight.LineAlignment = StringAlignment.Center;
-
-            Rectangle drawRectURI = new Rectangle(2, 2 + MAGICS.TitleRowHeight + MAGICS.TimerRowHeight, MAGICS.URIWidth, MAGICS.RowHeight);
-
-            int iPixelYPos = 2 + MAGICS.TitleRowHeight + MAGICS.TimerRowHeight;
-
-            Pen penLine = new Pen(Color.PowderBlue);
-            penLine.DashStyle = DashStyle.Dash;
-
-            Pen penTTFBMark = new Pen(Color.DarkKhaki);
-            penTTFBMark.DashStyle = DashStyle.Dot;
-
-            bool bIsAltRow = false;
-
-
-
-            foreach (string sKey in dictPipes.Keys)
-            {
-                g.DrawString(sKey, fontURI, Brushes.Black, drawRectURI, sfMidRight);
-                foreach (ChartEntry oEntry in dictPipes[sKey])
-                {
-
-                    long iStartX = (long)(oEntry.iStartMS * flScale) + MAGICS.URIWidth + MAGICS.LeftMarginWidth;
-                    long iTTFBx = (oEntry.iTTFBMS > 0) ? (long)(oEntry.iTTFBMS * flScale) + MAGICS.URIWidth + MAGICS.LeftMarginWidth : 0;
-                    long iFinishX = (long)(oEntry.iFinishMS * flScale) + MAGICS.URIWidth + MAGICS.LeftMarginWidth;
-
-                    if (iFinishX < iStartX) iFinishX = iStartX;
-
-                    Pen penCurrent = MAGICS.PenTransfer;
-                    Brush brushCurrent = ChooseTransferBrush(oEntry);
-
-                    g.DrawLine(bIsAltRow ? penTTFBMark : penLine, new Point(MAGICS.URIWidth + MAGICS.LeftMarginWidth, iPixelYPos + 8), new Point((int)iStartX, iPixelYPos + 8));
-
-
-                    oEntry.oDisplayRect = new Rectangle((int)iStartX, drawRectURI.Top, (int)(1 + (iFinishX - iStartX)), drawRectURI.Height);
-
-                    g.FillRectangle(brushCurrent,
-                        /* x */ iStartX,
-                        /* y */ iPixelYPos + 4,
-                        /* width */ 1 + (iFinishX - iStartX),
-                        /* height */ 9);
-
-                    if (iTTFBx > 0) g.DrawLine(Pens.Black, (int)iTTFBx, iPixelYPos + 1, (int)iTTFBx, iPixelYPos + 15);
-
-                    if (oEntry.bWasClosed)
+                    // Only draw the numbers if the scale is reasonable, otherwise just hashmarks
+                    if (((int)(iImageWidth / flScale) < 30000) || (i % 5000 == 0))
                     {
-                        g.DrawLine(Pens.Red, new Point((int)iFinishX + 3, iPixelYPos + 6), new Point((int)iFinishX + 7, iPixelYPos + 10));
-                        g.DrawLine(Pens.Red, new Point((int)iFinishX + 3, iPixelYPos + 10), new Point((int)iFinishX + 7, iPixelYPos + 6));
+                        Rectangle rectTimeLabel = new Rectangle((int)iXWhereToPutLabel - 20, MAGICS.TitleRowHeight, 40, MAGICS.TimerRowHeight);
+                        g.DrawString((((double)i) * 0.001).ToString() + "s", fontURI, Brushes.Gray, rectTimeLabel, sfBotCenter);
                     }
-
+                    g.DrawLine(Pens.LightGray, (int)iXWhereToPutLabel, MAGICS.TitleRowHeight + MAGICS.TimerRowHeight, (int)iXWhereToPutLabel, iImageHeight - MAGICS.FooterRowHeight);
                 }
-                iPixelYPos += MAGICS.RowHeight;
-                drawRectURI.Y += MAGICS.RowHeight;
-                bIsAltRow = !bIsAltRow;
-            } // foreach dictPipes
+                sfBotCenter.Dispose();
 
-            g.DrawString("Client PipeMap", fontTitle, Brushes.Blue, iImageWidth / 2 - 80, 2.0f);
+                StringFormat sfMidRight = new StringFormat(
+                              StringFormatFlags.FitBlackBox | StringFormatFlags.NoWrap);
+                sfMidRight.Alignment = StringAlignment.Far;
+                sfMidRight.LineAlignment = StringAlignment.Center;
 
-            if (!bFixedScale && iMaxMS < 1000)
-            {
-                string sMiddleMS = iMaxMS.ToString() + " ms";
-                g.DrawString(sMiddleMS, fontURI, Brushes.Gray, iImageWidth - MAGICS.RightMarginWidth - g.MeasureString(sMiddleMS, this.fontURI).Width, MAGICS.TitleRowHeight);
+                Rectangle drawRectURI = new Rectangle(2, 2 + MAGICS.TitleRowHeight + MAGICS.TimerRowHeight, MAGICS.URIWidth, MAGICS.RowHeight);
+
+                int iPixelYPos = 2 + MAGICS.TitleRowHeight + MAGICS.TimerRowHeight;
+
+                Pen penLine = new Pen(Color.PowderBlue);
+                penLine.DashStyle = DashStyle.Dash;
+
+                Pen penTTFBMark = new Pen(Color.DarkKhaki);
+                penTTFBMark.DashStyle = DashStyle.Dot;
+
+                bool bIsAltRow = false;
+
+
+
+                foreach (string sKey in dictPipes.Keys)
+                {
+                    g.DrawString(sKey, fontURI, Brushes.Black, drawRectURI, sfMidRight);
+                    foreach (ChartEntry oEntry in dictPipes[sKey])
+                    {
+
+                        long iStartX = (long)(oEntry.iStartMS * flScale) + MAGICS.URIWidth + MAGICS.LeftMarginWidth;
+                        long iTTFBx = (oEntry.iTTFBMS > 0) ? (long)(oEntry.iTTFBMS * flScale) + MAGICS.URIWidth + MAGICS.LeftMarginWidth : 0;
+                        long iFinishX = (long)(oEntry.iFinishMS * flScale) + MAGICS.URIWidth + MAGICS.LeftMarginWidth;
+
+                        if (iFinishX < iStartX) iFinishX = iStartX;
+
+                        Pen penCurrent = MAGICS.PenTransfer;
+                        Brush brushCurrent = ChooseTransferBrush(oEntry);
+
+                        g.DrawLine(bIsAltRow ? penTTFBMark : penLine, new Point(MAGICS.URIWidth + MAGICS.LeftMarginWidth, iPixelYPos + 8), new Point((int)iStartX, iPixelYPos + 8));
+
+
+                        oEntry.oDisplayRect = new Rectangle((int)iStartX, drawRectURI.Top, (int)(1 + (iFinishX - iStartX)), drawRectURI.Height);
+
+                        g.FillRectangle(brushCurrent,
+                            /* x */ iStartX,
+                            /* y */ iPixelYPos + 4,
+                            /* width */ 1 + (iFinishX - iStartX),
+                            /* height */ 9);
+                        if (brushCurrent is HatchBrush) brushCurrent.Dispose();
+
+                        if (iTTFBx > 0) g.DrawLine(Pens.Black, (int)iTTFBx, iPixelYPos + 1, (int)iTTFBx, iPixelYPos + 15);
+
+                        if (oEntry.bWasClosed)
+                        {
+                            g.DrawLine(Pens.Red, new Point((int)iFinishX + 3, iPixelYPos + 6), new Point((int)iFinishX + 7, iPixelYPos + 10));
+                            g.DrawLine(Pens.Red, new Point((int)iFinishX + 3, iPixelYPos + 10), new Point((int)iFinishX + 7, iPixelYPos + 6));
+                        }
+
+                    }
+                    iPixelYPos += MAGICS.RowHeight;
+                    drawRectURI.Y += MAGICS.RowHeight;
+                    bIsAltRow = !bIsAltRow;
+                } // foreach dictPipes
+
+                g.DrawString("Client PipeMap", fontTitle, Brushes.Blue, iImageWidth / 2 - 80, 2.0f);
+
+                if (!bFixedScale && iMaxMS < 1000)
+                {
+                    string sMiddleMS = iMaxMS.ToString() + " ms";
+                    g.DrawString(sMiddleMS, fontURI, Brushes.Gray, iImageWidth - MAGICS.RightMarginWidth - g.MeasureString(sMiddleMS, this.fontURI).Width, MAGICS.TitleRowHeight);
+                }
             }
-            g.Dispose();
+            finally
+            {
+                g.Dispose();
+            }
 
             return b;
         }
@@ -989,101 +1012,108 @@ namespace Timeline
                 iImageWidth = iImageHeight = 1;
                 return null;
             }
-            g.FillRectangle(Brushes.White, -1, -1, iImageWidth + 1, iImageHeight + 1);
-
-            // Headings row lines 
-            g.DrawLine(MAGICS.PenGrid, MAGICS.URIWidth + 2, MAGICS.TitleRowHeight + MAGICS.TimerRowHeight, iImageWidth, MAGICS.TitleRowHeight + MAGICS.TimerRowHeight);
-            g.DrawLine(MAGICS.PenGrid, MAGICS.URIWidth + 2, iImageHeight - MAGICS.FooterRowHeight, iImageWidth, iImageHeight - MAGICS.FooterRowHeight);
-            g.DrawLine(MAGICS.PenGrid, MAGICS.URIWidth + 2, MAGICS.TitleRowHeight + MAGICS.TimerRowHeight, MAGICS.URIWidth + 2, iImageHeight - MAGICS.FooterRowHeight);
-
-
-            // Draw scale every Nth second (1000 milliseconds)
-            long iXWhereToPutLabel = 0;
-            StringFormat sfBotCenter = new StringFormat(
-                StringFormatFlags.FitBlackBox | StringFormatFlags.NoWrap);
-            sfBotCenter.Alignment = StringAlignment.Center;
-            sfBotCenter.LineAlignment = StringAlignment.Far;
-
-            for (int i = 1000; i <= (int)(iImageWidth / flScale); i += 1000)
+            try
             {
-                iXWhereToPutLabel = (long)(i * flScale) + MAGICS.URIWidth + MAGICS.LeftMarginWidth;
+                g.FillRectangle(Brushes.White, -1, -1, iImageWidth + 1, iImageHeight + 1);
 
-                // Only draw the numbers if the scale is reasonable, otherwise just hashmarks
-                if (((int)(iImageWidth / flScale) < 30000) || (i % 5000 == 0))
+                // Headings row lines 
+                g.DrawLine(MAGICS.PenGrid, MAGICS.URIWidth + 2, MAGICS.TitleRowHeight + MAGICS.TimerRowHeight, iImageWidth, MAGICS.TitleRowHeight + MAGICS.TimerRowHeight);
+                g.DrawLine(MAGICS.PenGrid, MAGICS.URIWidth + 2, iImageHeight - MAGICS.FooterRowHeight, iImageWidth, iImageHeight - MAGICS.FooterRowHeight);
+                g.DrawLine(MAGICS.PenGrid, MAGICS.URIWidth + 2, MAGICS.TitleRowHeight + MAGICS.TimerRowHeight, MAGICS.URIWidth + 2, iImageHeight - MAGICS.FooterRowHeight);
+
+
+                // Draw scale every Nth second (1000 milliseconds)
+                long iXWhereToPutLabel = 0;
+                StringFormat sfBotCenter = new StringFormat(
+                    StringFormatFlags.FitBlackBox | StringFormatFlags.NoWrap);
+                sfBotCenter.Alignment = StringAlignment.Center;
+                sfBotCenter.LineAlignment = StringAlignment.Far;
+
+                for (int i = 1000; i <= (int)(iImageWidth / flScale); i += 1000)
                 {
-                    Rectangle rectTimeLabel = new Rectangle((int)iXWhereToPutLabel - 20, MAGICS.TitleRowHeight, 40, MAGICS.TimerRowHeight);
-                    g.DrawString((((double)i) * 0.001).ToString() + "s", fontURI, Brushes.Gray, rectTimeLabel, sfBotCenter);
-                }
-                g.DrawLine(Pens.LightGray, (int)iXWhereToPutLabel, MAGICS.TitleRowHeight + MAGICS.TimerRowHeight, (int)iXWhereToPutLabel, iImageHeight - MAGICS.FooterRowHeight);
-            }
-            sfBotCenter.Dispose();
+                    iXWhereToPutLabel = (long)(i * flScale) + MAGICS.URIWidth + MAGICS.LeftMarginWidth;
 
-            StringFormat sfMidRight = new StringFormat(
-                          StringFormatFlags.FitBlackBox | StringFormatFlags.NoWrap);
-            sfMidRight.Alignment = StringAlignment.Far;
-            sfMidRight.LineAlignment = StringAlignment.Center;
-
-            Rectangle drawRectURI = new Rectangle(2, 2 + MAGICS.TitleRowHeight + MAGICS.TimerRowHeight, MAGICS.URIWidth, MAGICS.RowHeight);
-
-            int iPixelYPos = 2 + MAGICS.TitleRowHeight + MAGICS.TimerRowHeight;
-
-            Pen penLine = new Pen(Color.PowderBlue);
-            penLine.DashStyle = DashStyle.Dash;
-
-            Pen penTTFBMark = new Pen(Color.DarkKhaki);
-            penTTFBMark.DashStyle = DashStyle.Dot;
-
-            bool bIsAltRow = false;
-
-
-
-            foreach (string sKey in dictPipes.Keys)
-            {
-                g.DrawString(sKey, fontURI, Brushes.Black, drawRectURI, sfMidRight);
-                foreach (ChartEntry oEntry in dictPipes[sKey])
-                {
-
-                    long iStartX = (long)(oEntry.iStartMS * flScale) + MAGICS.URIWidth + MAGICS.LeftMarginWidth;
-                    long iTTFBx = (oEntry.iTTFBMS > 0) ? (long)(oEntry.iTTFBMS * flScale) + MAGICS.URIWidth + MAGICS.LeftMarginWidth : 0;
-                    long iFinishX = (long)(oEntry.iFinishMS * flScale) + MAGICS.URIWidth + MAGICS.LeftMarginWidth;
-
-                    if (iFinishX < iStartX) iFinishX = iStartX;
-
-                    Pen penCurrent = MAGICS.PenTransfer;
-                    Brush brushCurrent = ChooseTransferBrush(oEntry);
-
-                    g.DrawLine(bIsAltRow ? penTTFBMark : penLine, new Point(MAGICS.URIWidth + MAGICS.LeftMarginWidth, iPixelYPos + 8), new Point((int)iStartX, iPixelYPos + 8));
-
-                    oEntry.oDisplayRect = new Rectangle((int)iStartX, drawRectURI.Top, (int)(1 + (iFinishX - iStartX)), drawRectURI.Height);
-
-                    g.FillRectangle(brushCurrent,
-                        /* x */ iStartX,
-                        /* y */ iPixelYPos + 4,
-                        /* width */ 1 + (iFinishX - iStartX),
-                        /* height */ 9);
-
-                    if (iTTFBx > 0) g.DrawLine(Pens.Black, (int)iTTFBx, iPixelYPos + 1, (int)iTTFBx, iPixelYPos + 15);
-
-                    if (oEntry.bWasClosed)
+                    // Only draw the numbers if the scale is reasonable, otherwise just hashmarks
+                    if (((int)(iImageWidth / flScale) < 30000) || (i % 5000 == 0))
                     {
-                        g.DrawLine(Pens.Red, new Point((int)iFinishX + 3, iPixelYPos + 6), new Point((int)iFinishX + 7, iPixelYPos + 10));
-                        g.DrawLine(Pens.Red, new Point((int)iFinishX + 3, iPixelYPos + 10), new Point((int)iFinishX + 7, iPixelYPos + 6));
+                        Rectangle rectTimeLabel = new Rectangle((int)iXWhereToPutLabel - 20, MAGICS.TitleRowHeight, 40, MAGICS.TimerRowHeight);
+                        g.DrawString((((double)i) * 0.001).ToString() + "s", fontURI, Brushes.Gray, rectTimeLabel, sfBotCenter);
                     }
-
+                    g.DrawLine(Pens.LightGray, (int)iXWhereToPutLabel, MAGICS.TitleRowHeight + MAGICS.TimerRowHeight, (int)iXWhereToPutLabel, iImageHeight - MAGICS.FooterRowHeight);
                 }
-                iPixelYPos += MAGICS.RowHeight;
-                drawRectURI.Y += MAGICS.RowHeight;
-                bIsAltRow = !bIsAltRow;
-            } // foreach dictPipes
+                sfBotCenter.Dispose();
 
-            g.DrawString("Server PipeMap", fontTitle, Brushes.Blue, iImageWidth / 2 - 80, 2.0f);
+                StringFormat sfMidRight = new StringFormat(
+                              StringFormatFlags.FitBlackBox | StringFormatFlags.NoWrap);
+                sfMidRight.Alignment = StringAlignment.Far;
+                sfMidRight.LineAlignment = StringAlignment.Center;
 
-            if (!bFixedScale && iMaxMS < 1000)
-            {
-                string sMiddleMS = iMaxMS.ToString() + " ms";
-                g.DrawString(sMiddleMS, fontURI, Brushes.Gray, iImageWidth - MAGICS.RightMarginWidth - g.MeasureString(sMiddleMS, this.fontURI).Width, MAGICS.TitleRowHeight);
+                Rectangle drawRectURI = new Rectangle(2, 2 + MAGICS.TitleRowHeight + MAGICS.TimerRowHeight, MAGICS.URIWidth, MAGICS.RowHeight);
+
+                int iPixelYPos = 2 + MAGICS.TitleRowHeight + MAGICS.TimerRowHeight;
+
+                Pen penLine = new Pen(Color.PowderBlue);
+                penLine.DashStyle = DashStyle.Dash;
+
+                Pen penTTFBMark = new Pen(Color.DarkKhaki);
+                penTTFBMark.DashStyle = DashStyle.Dot;
+
+                bool bIsAltRow = false;
+
+
+
+                foreach (string sKey in dictPipes.Keys)
+                {
+                    g.DrawString(sKey, fontURI, Brushes.Black, drawRectURI, sfMidRight);
+                    foreach (ChartEntry oEntry in dictPipes[sKey])
+                    {
+
+                        long iStartX = (long)(oEntry.iStartMS * flScale) + MAGICS.URIWidth + MAGICS.LeftMarginWidth;
+                        long iTTFBx = (oEntry.iTTFBMS > 0) ? (long)(oEntry.iTTFBMS * flScale) + MAGICS.URIWidth + MAGICS.LeftMarginWidth : 0;
+                        long iFinishX = (long)(oEntry.iFinishMS * flScale) + MAGICS.URIWidth + MAGICS.LeftMarginWidth;
+
+                        if (iFinishX < iStartX) iFinishX = iStartX;
+
+                        Pen penCurrent = MAGICS.PenTransfer;
+                        Brush brushCurrent = ChooseTransferBrush(oEntry);
+
+                        g.DrawLine(bIsAltRow ? penTTFBMark : penLine, new Point(MAGICS.URIWidth + MAGICS.LeftMarginWidth, iPixelYPos + 8), new Point((int)iStartX, iPixelYPos + 8));
+
+                        oEntry.oDisplayRect = new Rectangle((int)iStartX, drawRectURI.Top, (int)(1 + (iFinishX - iStartX)), drawRectURI.Height);
+
+                        g.FillRectangle(brushCurrent,
+                            /* x */ iStartX,
+                            /* y */ iPixelYPos + 4,
+                            /* width */ 1 + (iFinishX - iStartX),
+                            /* height */ 9);
+                        if (brushCurrent is HatchBrush) brushCurrent.Dispose();
+
+                        if (iTTFBx > 0) g.DrawLine(Pens.Black, (int)iTTFBx, iPixelYPos + 1, (int)iTTFBx, iPixelYPos + 15);
+
+                        if (oEntry.bWasClosed)
+                        {
+                            g.DrawLine(Pens.Red, new Point((int)iFinishX + 3, iPixelYPos + 6), new Point((int)iFinishX + 7, iPixelYPos + 10));
+                            g.DrawLine(Pens.Red, new Point((int)iFinishX + 3, iPixelYPos + 10), new Point((int)iFinishX + 7, iPixelYPos + 6));
+                        }
+
+                    }
+                    iPixelYPos += MAGICS.RowHeight;
+                    drawRectURI.Y += MAGICS.RowHeight;
+                    bIsAltRow = !bIsAltRow;
+                } // foreach dictPipes
+
+                g.DrawString("Server PipeMap", fontTitle, Brushes.Blue, iImageWidth / 2 - 80, 2.0f);
+
+                if (!bFixedScale && iMaxMS < 1000)
+                {
+                    string sMiddleMS = iMaxMS.ToString() + " ms";
+                    g.DrawString(sMiddleMS, fontURI, Brushes.Gray, iImageWidth - MAGICS.RightMarginWidth - g.MeasureString(sMiddleMS, this.fontURI).Width, MAGICS.TitleRowHeight);
+                }
             }
-            g.Dispose();
+            finally
+            {
+                g.Dispose();
+            }
 
             return b;
         }
@@ -1166,7 +1196,13 @@ namespace Timeline
                 int w = int.Parse(sParams[1]);
                 int h;
                 Bitmap b = this.DrawWaterfall(w < 1, (latestResponse.Ticks - earliestRequest.Ticks) / TimeSpan.TicksPerMillisecond, ref w, out h);
-                // DrawWaterfall may return null when the bitmap cannot be created.
+                // DrawWaterfall returns null, after telling the user, when the bitmap cannot be
+                // created; then nothing is saved.
+                if (null == b)
+                {
+                    FiddlerApplication.UI.sbpInfo.Text = "Chart was not saved.";
+                    return true;
+                }
                 b.Save(sParams[2], ImageFormat.Png);
                 b.Dispose();
                 FiddlerApplication.UI.sbpInfo.Text = "Saved chart to " + sParams[2];
@@ -1198,6 +1234,11 @@ namespace Timeline
                 int w = int.Parse(sParams[1]);
                 int h;
                 Bitmap b = this.DrawWaterfall(w < 1, (latestResponse.Ticks - earliestRequest.Ticks) / TimeSpan.TicksPerMillisecond, ref w, out h);
+                if (null == b)
+                {
+                    FiddlerApplication.UI.sbpInfo.Text = "Chart was not saved.";
+                    return true;
+                }
                 b.Save(sParams[2], ImageFormat.Png);
                 b.Dispose();
                 FiddlerApplication.UI.sbpInfo.Text = "Saved chart to " + sParams[2];
