@@ -47,7 +47,7 @@ namespace ApplicationUpdater
                     string xmlDoc = Args[0];
 
                     Hashtable UpdateList = XML2Object(xmlDoc);
-                    if (UpdateList.Count > 0 && Args.Count() > 0)
+                    if (UpdateList.Count > 0 && Args.Count() > 1)
                     {
                         int key = int.Parse(Args[1]);
                         List<UpdateAction> actions = (List<UpdateAction>)UpdateList[key];
@@ -55,10 +55,14 @@ namespace ApplicationUpdater
                         window.Show();
                     }
                     else
+                    {
+                        MessageBox.Show("Give an update file that holds versions, and the version to run.", "Nothing to update");
                         Shutdown();
+                    }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    MessageBox.Show(ex.Message, "Update failed");
                     Shutdown();
                 }
             }
@@ -66,8 +70,8 @@ namespace ApplicationUpdater
 
         /// <summary>
         /// Parses a saved file into version -&gt; action list. Duplicate versions, a missing
-        /// version attribute or a missing required object/target throw. Unknown element names are
-        /// skipped.
+        /// version attribute or a missing object throw. A missing target reads as "", as Save
+        /// leaves it out when empty. Unknown element names are skipped.
         /// </summary>
         public static Hashtable XML2Object(string fileName) {
             Hashtable table = new Hashtable();
@@ -82,7 +86,7 @@ namespace ApplicationUpdater
                             actions.Add(new UpdateAction {
                               Type = UpdateActions.CopyFile,
                               Object = action.Attribute("object").Value,
-                              Target = action.Attribute("target").Value });
+                              Target = (string)action.Attribute("target") ?? string.Empty });
                             break;
                         case "DeleteFile":
                             actions.Add(new UpdateAction {
@@ -93,7 +97,7 @@ namespace ApplicationUpdater
                             actions.Add(new UpdateAction {
                               Type = UpdateActions.DownloadFile,
                               Object = action.Attribute("object").Value,
-                              Target = action.Attribute("target").Value });
+                              Target = (string)action.Attribute("target") ?? string.Empty });
                             break;
                         case "BackupFile":
                             actions.Add(new UpdateAction {

@@ -73,6 +73,10 @@ namespace ApplicationUpdater
             }
             catch
             {
+                // The step threw, so e.Error holds why. It counts as an error, which the revert
+                // prompt at the end looks at, and the update goes on with the next step.
+                Console.Text += string.Format("{0} - ERROR: {1}\n", FormatTime(DateTime.Now - Start), e.Error.Message);
+                errors++;
                 success = true;
             }
 
@@ -172,7 +176,10 @@ namespace ApplicationUpdater
                             backupPath = "backup/";
                             DirectoryCheck("backup/");
                         }
-                        string name = backupPath + item.Object;
+                        // The copy keeps the file's relative folders under the backup path; a
+                        // rooted path leaves its root out.
+                        string name = Path.Combine(backupPath, item.Object.Substring(Path.GetPathRoot(item.Object).Length));
+                        DirectoryCheck(Path.GetDirectoryName(name));
                         File.Copy(item.Object, name, true);
                         consoleOut.Add(string.Format("BACKUP: {0}", item.Object));
                         backupList.Add(name);
@@ -192,8 +199,8 @@ namespace ApplicationUpdater
                     }
                     try
                     {
-                        WebClient client = new WebClient();
-                        client.DownloadFile(item.Object, item.Target);
+                        using (WebClient client = new WebClient())
+                            client.DownloadFile(item.Object, item.Target);
                         consoleOut.Add(string.Format("DOWNLOADED: {0}", item.Object));
                         consoleOut.Add(string.Format("SAVED: {0}", item.Target));
                     }
