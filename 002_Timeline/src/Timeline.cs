@@ -341,9 +341,7 @@ namespace Timeline
                     // passed in can then grow beyond the view.
                     bmpResult = DrawSingleSession(!oView.miAutoScale.Checked, ref iWidthHint, out iHeight);
                     oView.pbChart.Size = new Size(iWidthHint, iHeight);
-                    Image oOldChart = oView.pbChart.Image;
-                    oView.pbChart.Image = bmpResult;
-                    if (null != oOldChart) oOldChart.Dispose();
+                    ShowChart(bmpResult);
                     return;
                 }
 
@@ -366,10 +364,7 @@ namespace Timeline
                 }
 
                 oView.pbChart.Size = new Size(iWidthHint, iHeight);
-                // Every draw makes a new bitmap, so the one it replaces is disposed.
-                Image oReplacedChart = oView.pbChart.Image;
-                oView.pbChart.Image =  bmpResult;
-                if (null != oReplacedChart) oReplacedChart.Dispose();
+                ShowChart(bmpResult);
             }
             catch (Exception eX)
             {
@@ -558,13 +553,22 @@ namespace Timeline
         }
 
 
+        /// <summary>
+        /// Puts the chart, or null for none, in the view. Every draw makes a new bitmap, so the
+        /// one it replaces is disposed.
+        /// </summary>
+        private void ShowChart(Bitmap bmpChart)
+        {
+            Image oOldChart = oView.pbChart.Image;
+            oView.pbChart.Image = bmpChart;
+            if (null != oOldChart) oOldChart.Dispose();
+        }
+
         void ClearReport()
         {
             listEntries = null;
             oHoverEntry = null;
-            Image oOldChart = oView.pbChart.Image;
-            oView.pbChart.Image = null;
-            if (null != oOldChart) oOldChart.Dispose();
+            ShowChart(null);
             oView.sbpURI.Text = oView.sbpMIME.Text = oView.sbpSentSize.Text = oView.sbpRecSize.Text = String.Empty;
         }
 
