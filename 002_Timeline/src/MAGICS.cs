@@ -17,6 +17,5 @@ namespace Timeline
         internal const int RightMarginWidth = 30;
         internal const int ChartMinWidth = 500;
         internal static readonly Pen PenGrid = new Pen(Color.Gray);
-        internal static readonly Pen PenTransfer = new Pen(Color.Blue);
     }
 }

@@ -323,7 +323,6 @@ namespace Timeline
                 oHoverEntry = null;
 
                 Bitmap bmpResult;
-                int iWidth;
                 int iHeight;
 
                 // The starting width follows the view and is never less than the minimum chart
@@ -392,7 +391,7 @@ namespace Timeline
             // The single-session span runs from the proxy's own begin-request time to the server's
             // done time, in milliseconds, because one tick is 100 ns. For example, 2,500,000 ticks
             // gives 250 ms.
-            int iMaxMS = (int) ((oEntry.Timers.ServerDoneResponse.Ticks - oEntry.Timers.FiddlerBeginRequest.Ticks) / 10000);
+            int iMaxMS = (int) ((oEntry.Timers.ServerDoneResponse.Ticks - oEntry.Timers.FiddlerBeginRequest.Ticks) / TimeSpan.TicksPerMillisecond);
 
             // How wide?
             if (bFixedScale)
@@ -451,7 +450,7 @@ namespace Timeline
                 // The headers-received point uses the same begin-request origin as iMaxMS, while
                 // iTTFBMS and iFinishMS are offsets from earliestRequest. With a single entry,
                 // earliestRequest is that entry's client begin time.
-                int iReceivedMS = (int) ((oEntry.Timers.FiddlerGotResponseHeaders.Ticks - oEntry.Timers.FiddlerBeginRequest.Ticks) / 10000);
+                int iReceivedMS = (int) ((oEntry.Timers.FiddlerGotResponseHeaders.Ticks - oEntry.Timers.FiddlerBeginRequest.Ticks) / TimeSpan.TicksPerMillisecond);
                 long iReceivedx = (long) (iReceivedMS * flScale) + 10 + MAGICS.LeftMarginWidth;
                 long iFinish = (long) (oEntry.iFinishMS * flScale) + 10 + MAGICS.LeftMarginWidth;
 
@@ -697,7 +696,6 @@ namespace Timeline
                     // keeps the bar width at least one pixel rather than negative.
                     if (iFinishX < iStartX) iFinishX = iStartX;
 
-                    Pen penCurrent = MAGICS.PenTransfer;
                     Brush brushCurrent = ChooseTransferBrush(oEntry);
 
                     // The upper dot shows client-socket reuse and the lower one server-socket reuse,
@@ -743,19 +741,19 @@ namespace Timeline
                     }
                     else if (oEntry.iResponseCode == 301 || oEntry.iResponseCode == 302 || oEntry.iResponseCode == 303 || oEntry.iResponseCode == 307)
                     {
-                        g.DrawImageUnscaledAndClipped(FiddlerApplication.UI.imglSessionIcons.Images[10], dRect);
+                        g.DrawImageUnscaledAndClipped(FiddlerApplication.UI.imglSessionIcons.Images[(int)SessionIcons.Redirect], dRect);
                     }
                     else if (oEntry.iResponseCode == 304)
                     {
-                        g.DrawImageUnscaledAndClipped(FiddlerApplication.UI.imglSessionIcons.Images[11], dRect);
+                        g.DrawImageUnscaledAndClipped(FiddlerApplication.UI.imglSessionIcons.Images[(int)SessionIcons.Cached], dRect);
                     }
                     else if (oEntry.iResponseCode == 401 || oEntry.iResponseCode == 403)
                     {
-                        g.DrawImageUnscaledAndClipped(FiddlerApplication.UI.imglSessionIcons.Images[15], dRect);
+                        g.DrawImageUnscaledAndClipped(FiddlerApplication.UI.imglSessionIcons.Images[(int)SessionIcons.Authorization], dRect);
                     }
                     else if (oEntry.iResponseCode > 399)
                     {
-                        g.DrawImageUnscaledAndClipped(FiddlerApplication.UI.imglSessionIcons.Images[12], dRect);
+                        g.DrawImageUnscaledAndClipped(FiddlerApplication.UI.imglSessionIcons.Images[(int)SessionIcons.Error], dRect);
                     }
 
                     iPixelYPos += MAGICS.RowHeight;
@@ -907,7 +905,6 @@ namespace Timeline
 
                         if (iFinishX < iStartX) iFinishX = iStartX;
 
-                        Pen penCurrent = MAGICS.PenTransfer;
                         Brush brushCurrent = ChooseTransferBrush(oEntry);
 
                         g.DrawLine(bIsAltRow ? penTTFBMark : penLine, new Point(MAGICS.URIWidth + MAGICS.LeftMarginWidth, iPixelYPos + 8), new Point((int)iStartX, iPixelYPos + 8));
@@ -1078,7 +1075,6 @@ namespace Timeline
 
                         if (iFinishX < iStartX) iFinishX = iStartX;
 
-                        Pen penCurrent = MAGICS.PenTransfer;
                         Brush brushCurrent = ChooseTransferBrush(oEntry);
 
                         g.DrawLine(bIsAltRow ? penTTFBMark : penLine, new Point(MAGICS.URIWidth + MAGICS.LeftMarginWidth, iPixelYPos + 8), new Point((int)iStartX, iPixelYPos + 8));

@@ -102,7 +102,7 @@ namespace Timeline.Tests
         }
     }
 
-    public class TimelineJobs
+    public class TimelineInTheHost
     {
         // The sample's sessions by begin time: 1 (0 ms), 2, 3, 4 (340 ms, image, closed, ends at
         // 765 ms), 5 (304), 6 (302).
