@@ -44,9 +44,9 @@ namespace ApplicationUpdater
             {
                 try
                 {
-                    string xmlDoc = Args[0];
+                    string fileName = Args[0];
 
-                    Hashtable UpdateList = XML2Object(xmlDoc);
+                    Hashtable UpdateList = XML2Object(fileName);
                     if (UpdateList.Count > 0 && Args.Count() > 1)
                     {
                         int key = int.Parse(Args[1]);
@@ -76,11 +76,11 @@ namespace ApplicationUpdater
         public static Hashtable XML2Object(string fileName) {
             Hashtable table = new Hashtable();
             XDocument doc = XDocument.Load(fileName);
-            foreach (XElement last in doc.Root.Elements()) {
-                int version = int.Parse(last.Attribute("version").Value);
+            foreach (XElement update in doc.Root.Elements()) {
+                int version = int.Parse(update.Attribute("version").Value);
                 List<UpdateAction> actions = new List<UpdateAction>();
                 table.Add(version, actions);
-                foreach (XElement action in last.Elements()) {
+                foreach (XElement action in update.Elements()) {
                     switch (action.Name.LocalName) {
                         case "CopyFile":
                             actions.Add(new UpdateAction {

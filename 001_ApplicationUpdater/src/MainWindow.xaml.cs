@@ -174,25 +174,23 @@ namespace ApplicationUpdater {
                 IDictionaryEnumerator enums = AllActions.GetEnumerator();
                 while (enums.MoveNext()) {
                     DictionaryEntry structure = (DictionaryEntry)enums.Current;
-                    List<UpdateAction> Actions = (List<UpdateAction>)structure.Value;
+                    List<UpdateAction> versionActions = (List<UpdateAction>)structure.Value;
 
-                    // This string is built but not used below.
-                    string version = "Update" + ((int)structure.Key).ToString();
                     // Each version becomes an <Update version="n"> element, written in Hashtable
                     // order rather than numeric order.
-                    doc.Root.Add(new XElement("Update", new XAttribute("version", (int)structure.Key)));
+                    doc.Root.Add(new XElement("Update", new XAttribute("version", structure.Key)));
 
                     XElement currentUpdate = null;
                     // Finds the element just added by matching its version text. Keys are unique,
                     // so only one element matches.
                     foreach (XElement update in doc.Root.Elements()) {
-                        if (update.Attribute("version").Value == ((int)structure.Key).ToString()) {
+                        if (update.Attribute("version").Value == structure.Key.ToString()) {
                             currentUpdate = update;
                             break;
                         }
                     }
 
-                    foreach (UpdateAction action in Actions) {
+                    foreach (UpdateAction action in versionActions) {
                         // An empty Target means a single-path action, so the target attribute is
                         // left out. Close actions write object="".
                         if (action.Target == string.Empty)
@@ -233,7 +231,7 @@ namespace ApplicationUpdater {
                         Actions = (List<UpdateAction>)structure.Value;
                         first = false;
                     }
-                    VersionBox.Items.Add((int)structure.Key);
+                    VersionBox.Items.Add(structure.Key);
                 }
                 VersionBox.SelectedIndex = 0;
                 dataGrid.ItemsSource = Actions;
@@ -267,34 +265,34 @@ namespace ApplicationUpdater {
 
         /// <summary>
         /// Removes the shown version and switches to a neighbouring list from the enumeration.
-        /// temp1 ends as the first entry that is not the removed one, with tempI1 its version key,
-        /// which selects that version's entry in the combo box.
+        /// nextActions ends as the first entry that is not the removed one, with nextVersion its
+        /// version key, which selects that version's entry in the combo box.
         /// </summary>
         private void RemoveVersionButton_Click(object sender, RoutedEventArgs e) {
             int removedVersion = -1;
-            List<UpdateAction> temp1 = null;
-            List<UpdateAction> temp2 = null;
-            int tempI1 = -1, tempI2 = -1;
+            List<UpdateAction> nextActions = null;
+            List<UpdateAction> secondActions = null;
+            int nextVersion = -1, secondVersion = -1;
             bool found = false;
 
             IDictionaryEnumerator enums = AllActions.GetEnumerator();
             while (enums.MoveNext()) {
                 DictionaryEntry structure = (DictionaryEntry)enums.Current;
-                if (temp1 == null) {
-                    temp1 = (List<UpdateAction>)structure.Value;
-                    tempI1 = (int)structure.Key;
-                } else if (temp2 == null) {
-                    temp2 = (List<UpdateAction>)structure.Value;
-                    tempI2 = (int)structure.Key;
+                if (nextActions == null) {
+                    nextActions = (List<UpdateAction>)structure.Value;
+                    nextVersion = (int)structure.Key;
+                } else if (secondActions == null) {
+                    secondActions = (List<UpdateAction>)structure.Value;
+                    secondVersion = (int)structure.Key;
                 }
                 if (found) break;
                 if ((List<UpdateAction>)structure.Value == Actions) {
                     removedVersion = (int)structure.Key;
-                    if (temp1 == Actions) {
-                        temp1 = temp2;
-                        tempI1 = tempI2;
+                    if (nextActions == Actions) {
+                        nextActions = secondActions;
+                        nextVersion = secondVersion;
                     }
-                    if (temp1 != null) break;
+                    if (nextActions != null) break;
                     found = true;
                 }
             }
@@ -302,16 +300,16 @@ namespace ApplicationUpdater {
             if (removedVersion != -1) {
 
                 AllActions.Remove(removedVersion);
-                // temp1 is null only when the removed version was the last one, so a fresh version
-                // 1 replaces it.
-                if (temp1 != null) {
-                    Actions = temp1;
+                // nextActions is null only when the removed version was the last one, so a fresh
+                // version 1 replaces it.
+                if (nextActions != null) {
+                    Actions = nextActions;
                     dataGrid.ItemsSource = Actions;
                     dataGrid.Items.Refresh();
                     // The selection is changed before the old item is removed, so SelectionChanged
                     // sees a valid item.
                     object remove = VersionBox.SelectedItem;
-                    VersionBox.SelectedItem = tempI1;
+                    VersionBox.SelectedItem = nextVersion;
                     VersionBox.Items.Remove(remove);
                 } else {
                     VersionBox.Items.Remove(removedVersion);

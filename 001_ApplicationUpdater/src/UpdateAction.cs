@@ -40,23 +40,23 @@ namespace ApplicationUpdater {
 
         public string Object {
             get {
-                return _object1;
+                return _object;
             }
             set {
-                _object1 = value;
+                _object = value;
             }
         }
 
         public string Target {
             get {
-                return _object2;
+                return _target;
             }
             set {
-                _object2 = value;
+                _target = value;
             }
         }
-        string _object1 = "";
-        string _object2 = "";
+        string _object = "";
+        string _target = "";
 
         public UpdateAction() { }
     }

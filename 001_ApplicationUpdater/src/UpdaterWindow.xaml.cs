@@ -263,15 +263,15 @@ namespace ApplicationUpdater
                     Dispatcher.BeginInvoke(new Action(this.Close));
                     break;
                 case UpdateActions.WaitForApplicationEnd:
-                    Process[] processl = Process.GetProcesses();
-                    bool profileOpened = true;
-                    foreach (Process p in processl)
+                    Process[] processes = Process.GetProcesses();
+                    bool applicationClosed = true;
+                    foreach (Process p in processes)
                     {
                         try
                         {
                             if (p.MainModule.ModuleName.ToLower() == item.Object.ToLower())
                             {
-                                profileOpened = false;
+                                applicationClosed = false;
                                 e.Result = false;
                                 break;
                             }
@@ -280,7 +280,7 @@ namespace ApplicationUpdater
                         {
                         }
                     }
-                    if (profileOpened)
+                    if (applicationClosed)
                         consoleOut.Add(string.Format("APPLICATION {0} closed", item.Object));
                     else
                         consoleOut.Add(string.Format("APPLICATION {0} need to be closed", item.Object));

@@ -33,10 +33,10 @@ namespace ApplicationUpdater
               DictionaryEntry structure = (DictionaryEntry)enums.Current;
               if (first)
               {
-                  textBlock.Text += ((int)structure.Key).ToString();
+                  textBlock.Text += structure.Key.ToString();
                   first = false;
               }
-              else textBlock.Text += ", " + ((int)structure.Key).ToString();
+              else textBlock.Text += ", " + structure.Key.ToString();
           }
       }
 		}
